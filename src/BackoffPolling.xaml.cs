@@ -19,6 +19,12 @@ namespace QueueBrowser
         int intervalCeiling;
         bool useGradualDecrease;
 
+        public BackoffPolling()
+        {
+            InitializeComponent();
+            Qsvc = CloudStorageAccount.Parse(Properties.Settings.Default.DataConnectionString).CreateCloudQueueClient();
+        }
+
         private void PossiblyGenerateMessage()
         {
             // generate 1 in 3 roughly

@@ -22,6 +22,7 @@ namespace QueueBrowser
 		public MainWindow()
 		{
 			InitializeComponent();
+			Qsvc = CloudStorageAccount.Parse(Properties.Settings.Default.DataConnectionString).CreateCloudQueueClient();
 		}
 
 		private void btnListQueues_Click(object sender, RoutedEventArgs e)
@@ -31,8 +32,6 @@ namespace QueueBrowser
 
 		private void BindQueueList()
 		{
-			// Qsvc is never assigned in the shown code, so every call through it needs it set
-			// first.
 			qList = Qsvc.ListQueues();
 			queueListbox.ItemsSource = qList;
 			queueListbox.DisplayMemberPath = "Name";

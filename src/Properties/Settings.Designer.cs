@@ -12,5 +12,14 @@ namespace QueueBrowser.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("UseDevelopmentStorage=true")]
+        public string DataConnectionString {
+            get {
+                return ((string)(this["DataConnectionString"]));
+            }
+        }
     }
 }
