@@ -18,11 +18,13 @@ namespace QueueBrowser
         int intervalFloor;
         int intervalCeiling;
         bool useGradualDecrease;
+        volatile bool closed;
 
         public BackoffPolling()
         {
             InitializeComponent();
             Qsvc = CloudStorageAccount.Parse(Properties.Settings.Default.DataConnectionString).CreateCloudQueueClient();
+            Closed += (sender, e) => closed = true;
         }
 
         private void PossiblyGenerateMessage()
@@ -40,50 +42,53 @@ namespace QueueBrowser
             q = Qsvc.GetQueueReference("backoffpolling");
             q.CreateIfNotExist();
 
-            // Convert.ToInt32 throws on text that isn't a number; a floor of 0 stays 0 when
-            // doubled, so waits never grow.
+            // Convert.ToInt32 throws on text that isn't a number.
             intervalFloor = Convert.ToInt32(txtIntervalFloor.Text);
             intervalCeiling = Convert.ToInt32(txtIntervalCeiling.Text);
             int intervalCurrent = intervalFloor;
             useGradualDecrease = chkUseGradualDecrease.IsChecked.Value;
 
-            // This loop never ends and runs on the UI thread, so the window stops responding once
-            // polling starts.
-            while (true)
+            // The loop runs on a background thread, so the window stays responsive, and ends once
+            // the window is closed.
+            btnCreateQueue.IsEnabled = false;
+            new Thread(() =>
             {
-                CloudQueueMessage msg = q.GetMessage();
-                if (msg != null)
+                while (!closed)
                 {
-                    string msgVal = msg.AsString;
-                    Trace.TraceInformation(string.Format("Dequeued '{0}'", msgVal));
-                    q.DeleteMessage(msg);
-                    Trace.TraceInformation(string.Format("Deleted '{0}'", msgVal));
-                    if (useGradualDecrease)
+                    CloudQueueMessage msg = q.GetMessage();
+                    if (msg != null)
                     {
-                        // Halving can drop below the floor: with floor 3 and current 5, it goes to
-                        // 2, and the next pass sets it back to 3.
-                        if (intervalCurrent > intervalFloor)
-                            intervalCurrent = intervalCurrent / 2;
+                        string msgVal = msg.AsString;
+                        Trace.TraceInformation(string.Format("Dequeued '{0}'", msgVal));
+                        q.DeleteMessage(msg);
+                        Trace.TraceInformation(string.Format("Deleted '{0}'", msgVal));
+                        if (useGradualDecrease)
+                        {
+                            // Halving can drop below the floor: with floor 3 and current 5, it goes to
+                            // 2, and the next pass sets it back to 3.
+                            if (intervalCurrent > intervalFloor)
+                                intervalCurrent = intervalCurrent / 2;
+                            else
+                                intervalCurrent = intervalFloor;
+                        }
                         else
+                        {
                             intervalCurrent = intervalFloor;
+                        }
+                        Trace.TraceInformation(string.Format("Interval '{0}'", intervalCurrent));
                     }
                     else
                     {
-                        intervalCurrent = intervalFloor;
+                        // Doubling happens before the sleep and stops at the ceiling; a floor of 0
+                        // grows to 1 first.
+                        if (intervalCurrent < intervalCeiling)
+                            intervalCurrent = Math.Min(Math.Max(intervalCurrent * 2, 1), intervalCeiling);
+                        Trace.TraceInformation(string.Format("Interval '{0}'", intervalCurrent));
+                        Thread.Sleep(intervalCurrent * 1000);
                     }
-                    Trace.TraceInformation(string.Format("Interval '{0}'", intervalCurrent));
+                    PossiblyGenerateMessage();
                 }
-                else
-                {
-                    // Doubling happens before the sleep and may overshoot the ceiling: floor 3,
-                    // ceiling 32 gives 6, 12, 24, 48, then stays at 48.
-                    if (intervalCurrent < intervalCeiling)
-                        intervalCurrent = intervalCurrent * 2;
-                    Trace.TraceInformation(string.Format("Interval '{0}'", intervalCurrent));
-                    Thread.Sleep(intervalCurrent * 1000);
-                }
-                PossiblyGenerateMessage();
-            }
+            }) { IsBackground = true }.Start();
         }
 
 	}

@@ -46,8 +46,11 @@ namespace QueueBrowser
 			CloudQueueMessage message = new CloudQueueMessage(txtNewMessageText.Text);
 			try
 			{
-				q.AddMessage(message);
-				BindMessageList();
+				if (q != null)
+				{
+					q.AddMessage(message);
+					BindMessageList();
+				}
 			}
 			catch (Exception)
 			{
@@ -57,7 +60,8 @@ namespace QueueBrowser
 
 		private void ListMessages_Click(object sender, RoutedEventArgs e)
 		{
-			BindMessageList();
+			if (q != null)
+				BindMessageList();
 		}
 
 		private void BindMessageList()
@@ -85,21 +89,25 @@ namespace QueueBrowser
 		private void MessagePeak_Click(object sender, RoutedEventArgs e)
 		{
 			CloudQueueMessage message = (CloudQueueMessage)messagesListbox.SelectedItem;
-			MessageBox.Show(message.AsString);
+			if (message != null)
+				MessageBox.Show(message.AsString);
 		}
 
 		private void DeleteMessage_Click(object sender, RoutedEventArgs e)
 		{
 			try
 			{
-				q.DeleteMessage(currentMsg);
-				currentMsg = null;
-				BindCurrentMessage();
-				BindMessageList();
+				if (q != null && currentMsg != null)
+				{
+					q.DeleteMessage(currentMsg);
+					currentMsg = null;
+					BindCurrentMessage();
+					BindMessageList();
+				}
 			}
 			catch (Exception ex)
 			{
-				MessageBox.Show(ex.InnerException.ToString());
+				MessageBox.Show((ex.InnerException ?? ex).ToString());
 				throw ex;
 			}
 		}
@@ -109,9 +117,12 @@ namespace QueueBrowser
 			// GetMessage hides the message from other readers for its visibility timeout; deleting
 			// it needs the pop receipt it carries, so currentMsg must be the dequeued copy, not a
 			// peeked one.
-			currentMsg = q.GetMessage();
-			BindCurrentMessage();
-			BindMessageList();
+			if (q != null)
+			{
+				currentMsg = q.GetMessage();
+				BindCurrentMessage();
+				BindMessageList();
+			}
 		}
 
 		private void BindCurrentMessage()
@@ -139,7 +150,8 @@ namespace QueueBrowser
 				(sender as ListBox).SelectedIndex = 0;
 			q = ((sender as ListBox).SelectedItem as CloudQueue);
 			UpdateMessageCount();
-			BindMessageList();
+			if (q != null)
+				BindMessageList();
 			BindCurrentMessage();
 		}
 
@@ -177,7 +189,7 @@ namespace QueueBrowser
 		{
 			try
 			{
-				if (q.Exists())
+				if (q != null && q.Exists())
 				{
 					// Clearing before deleting empties the queue first; the two calls are separate
 					// requests, so a failure between them leaves an empty queue behind.
@@ -196,23 +208,29 @@ namespace QueueBrowser
 
 		private void btnAddProperty_Click(object sender, RoutedEventArgs e)
 		{
-			// Add appends to an existing key instead of replacing it; SetMetadata then sends the
-			// whole collection.
-			q.Metadata.Add(txtPropertyName.Text, txtPropertyValue.Text);
-			q.SetMetadata();
+			// SetMetadata sends the whole collection, so the stored metadata is fetched first and
+			// an existing key gets the new value.
+			if (q != null)
+			{
+				q.FetchAttributes();
+				q.Metadata[txtPropertyName.Text] = txtPropertyValue.Text;
+				q.SetMetadata();
+			}
 		}
 
 		private void btnDisplayMetadata_Click(object sender, RoutedEventArgs e)
 		{
-			StringBuilder sb = new StringBuilder();
-			System.Collections.Specialized.NameValueCollection nvc = q.Metadata;
-			// Shows the metadata held locally, which is only what was added here unless it was
-			// fetched from the service first.
-			foreach (string s in nvc.Keys)
+			if (q != null)
 			{
-				sb.Append(string.Format("{0} : {1}; \n", s, nvc[s]));
+				StringBuilder sb = new StringBuilder();
+				q.FetchAttributes();
+				System.Collections.Specialized.NameValueCollection nvc = q.Metadata;
+				foreach (string s in nvc.Keys)
+				{
+					sb.Append(string.Format("{0} : {1}; \n", s, nvc[s]));
+				}
+				MessageBox.Show(sb.ToString());
 			}
-			MessageBox.Show(sb.ToString());
 		}
 
 		private void button1_Click(object sender, RoutedEventArgs e)

@@ -120,6 +120,15 @@ namespace Microsoft.WindowsAzure.StorageClient
             ApproximateMessageCount = queue.GetProperties().Value.ApproximateMessagesCount;
         }
 
+        public void FetchAttributes()
+        {
+            QueueProperties properties = queue.GetProperties().Value;
+            ApproximateMessageCount = properties.ApproximateMessagesCount;
+            Metadata.Clear();
+            foreach (KeyValuePair<string, string> item in properties.Metadata)
+                Metadata.Add(item.Key, item.Value);
+        }
+
         public void SetMetadata()
         {
             queue.SetMetadata(Metadata.AllKeys.ToDictionary(key => key, key => Metadata[key]));
