@@ -64,8 +64,8 @@ namespace QueueBrowser
                         Trace.TraceInformation(string.Format("Deleted '{0}'", msgVal));
                         if (useGradualDecrease)
                         {
-                            // Halving can drop below the floor: with floor 3 and current 5, it goes to
-                            // 2, and the next pass sets it back to 3.
+                            // Halving can drop below the floor: with floor 3 and current 5, it goes
+                            // to 2, and the next pass sets it back to 3.
                             if (intervalCurrent > intervalFloor)
                                 intervalCurrent = intervalCurrent / 2;
                             else
