@@ -122,10 +122,8 @@ namespace Microsoft.WindowsAzure.StorageClient
 
         public void FetchAttributes()
         {
-            QueueProperties properties = queue.GetProperties().Value;
-            ApproximateMessageCount = properties.ApproximateMessagesCount;
             Metadata.Clear();
-            foreach (KeyValuePair<string, string> item in properties.Metadata)
+            foreach (KeyValuePair<string, string> item in queue.GetProperties().Value.Metadata)
                 Metadata.Add(item.Key, item.Value);
         }
 
